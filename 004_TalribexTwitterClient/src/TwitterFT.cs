@@ -29,7 +29,7 @@ namespace Talribex.Twitter.Client
                     // Only posts newer than the last one shown are requested, up to 200 per poll.
                     // Sorting by Id prints them oldest first, so the last iteration leaves the
                     // newest post in lastStatus and the title.
-                    var stats = m.GetFriendsTimeline(lastStatus, 200).OrderBy(status => status.Id);
+                    var stats = m.GetFriendsTimeline(lastStatus, 200, 0).OrderBy(status => status.Id);
                     var playFlg = false;
                     foreach (var s in stats)
                     {
