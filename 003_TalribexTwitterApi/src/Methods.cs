@@ -13,16 +13,17 @@ namespace Talribex.Twitter.Api
 	/// </summary>
 	public class Methods
 	{
-		private const string URL_blocks_ = "https://twitter.com/blocks/";
-		private const string URL_direct_messages = "https://twitter.com/direct_messages";
-		private const string URL_favorites = "https://twitter.com/favorites";
-		private const string URL_favourings = "https://twitter.com/favourings";
-		private const string URL_friendships_ = "https://twitter.com/friendships/";
-		private const string URL_statuses = "https://twitter.com/statuses";
-		private const string URL_statuses_featured_xml = "https://twitter.com/statuses/featured.xml";
-		private const string URL_statuses_followers = "https://twitter.com/statuses/followers";
-		private const string URL_statuses_friends = "https://twitter.com/statuses/friends";
-		private const string URL_users = "https://twitter.com/users";
+		private static readonly string URL_root = Environment.GetEnvironmentVariable("TWITTER_API_URL") ?? "https://twitter.com";
+		private static readonly string URL_blocks_ = URL_root + "/blocks/";
+		private static readonly string URL_direct_messages = URL_root + "/direct_messages";
+		private static readonly string URL_favorites = URL_root + "/favorites";
+		private static readonly string URL_favourings = URL_root + "/favourings";
+		private static readonly string URL_friendships_ = URL_root + "/friendships/";
+		private static readonly string URL_statuses = URL_root + "/statuses";
+		private static readonly string URL_statuses_featured_xml = URL_root + "/statuses/featured.xml";
+		private static readonly string URL_statuses_followers = URL_root + "/statuses/followers";
+		private static readonly string URL_statuses_friends = URL_root + "/statuses/friends";
+		private static readonly string URL_users = URL_root + "/users";
 
 		public string UserID { get; set; }
 		public string UserPass { get; set; }
