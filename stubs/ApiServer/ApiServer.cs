@@ -131,16 +131,16 @@ namespace Talribex.Twitter.Stubs
 					return StatusXml(post, me, true);
 				case "statuses/public_timeline":
 					Me(me);
-					return List("statuses", posts, q, p => StatusXml(p, me, true));
+					return Listing("statuses", posts, q, p => StatusXml(p, me, true));
 				case "statuses/friends_timeline":
 					Me(me);
-					return List("statuses", posts.Where(p => p.UserId == me.Id || me.Follows.ContainsKey(p.UserId)), q, p => StatusXml(p, me, true));
+					return Listing("statuses", posts.Where(p => p.UserId == me.Id || me.Follows.ContainsKey(p.UserId)), q, p => StatusXml(p, me, true));
 				case "statuses/user_timeline":
 					user = Target(arg, me);
-					return List("statuses", posts.Where(p => p.UserId == user.Id), q, p => StatusXml(p, me, true));
+					return Listing("statuses", posts.Where(p => p.UserId == user.Id), q, p => StatusXml(p, me, true));
 				case "statuses/replies":
 					var mention = new Regex("@" + Regex.Escape(Me(me).Name) + @"\b", RegexOptions.IgnoreCase);
-					return List("statuses", posts.Where(p => mention.IsMatch(p.Text)), q, p => StatusXml(p, me, true));
+					return Listing("statuses", posts.Where(p => mention.IsMatch(p.Text)), q, p => StatusXml(p, me, true));
 				case "statuses/featured":
 					return Users(accounts.Where(a => posts.Any(p => p.UserId == a.Id)).OrderByDescending(a => posts.Last(p => p.UserId == a.Id).Id), q, me);
 				case "statuses/friends":
@@ -164,7 +164,7 @@ namespace Talribex.Twitter.Stubs
 					return new XElement("friends", FindUser(q["user_a"]).Follows.ContainsKey(FindUser(q["user_b"]).Id));
 				case "favorites":
 					user = Target(arg, me);
-					return List("statuses", posts.Where(p => user.Favorites.Contains(p.Id)), q, p => StatusXml(p, me, true));
+					return Listing("statuses", posts.Where(p => user.Favorites.Contains(p.Id)), q, p => StatusXml(p, me, true));
 				case "favorites/create":
 					post = FindPost(arg);
 					Me(me).Favorites.Add(post.Id);
@@ -184,9 +184,9 @@ namespace Talribex.Twitter.Stubs
 					Me(me).Blocks.Remove(user.Id);
 					return UserXml(user, me, true);
 				case "direct_messages":
-					return List("direct-messages", messages.Where(m => m.RecipientId == Me(me).Id), q, MessageXml);
+					return Listing("direct-messages", messages.Where(m => m.RecipientId == Me(me).Id), q, MessageXml);
 				case "direct_messages/sent":
-					return List("direct-messages", messages.Where(m => m.SenderId == Me(me).Id), q, MessageXml);
+					return Listing("direct-messages", messages.Where(m => m.SenderId == Me(me).Id), q, MessageXml);
 				case "direct_messages/new":
 					user = FindUser(q["user"]);
 					if (!Me(me).Follows.ContainsKey(user.Id))
@@ -226,7 +226,7 @@ namespace Talribex.Twitter.Stubs
 		/// Newest first, filtered by since (that time on) and since_id (that id on), count a page (20
 		/// unless given, 200 at most).
 		/// </summary>
-		private static XElement List<T>(string root, IEnumerable<T> items, NameValueCollection q, Func<T, XElement> toXml) where T : Item
+		private static XElement Listing<T>(string root, IEnumerable<T> items, NameValueCollection q, Func<T, XElement> toXml) where T : Item
 		{
 			if (q["since"] != null)
 				items = items.Where(i => i.Created >= ParseDate(q["since"]));
