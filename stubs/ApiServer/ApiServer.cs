@@ -184,9 +184,11 @@ namespace Talribex.Twitter.Stubs
 					Me(me).Blocks.Remove(user.Id);
 					return UserXml(user, me, true);
 				case "direct_messages":
-					return Listing("direct-messages", messages.Where(m => m.RecipientId == Me(me).Id), q, MessageXml);
+					Me(me);
+					return Listing("direct-messages", messages.Where(m => m.RecipientId == me.Id), q, MessageXml);
 				case "direct_messages/sent":
-					return Listing("direct-messages", messages.Where(m => m.SenderId == Me(me).Id), q, MessageXml);
+					Me(me);
+					return Listing("direct-messages", messages.Where(m => m.SenderId == me.Id), q, MessageXml);
 				case "direct_messages/new":
 					user = FindUser(q["user"]);
 					if (!Me(me).Follows.ContainsKey(user.Id))
