@@ -16,14 +16,21 @@ namespace Talribex.Twitter.Tests
 	/// </summary>
 	public class MethodsTests
 	{
+		private static readonly string standIn = "http://127.0.0.1:" + FreePort();
+
 		static MethodsTests()
+		{
+			new ApiServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt")).Start(new Uri(standIn).Port);
+			Environment.SetEnvironmentVariable("TWITTER_API_URL", standIn);
+		}
+
+		private static int FreePort()
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			new ApiServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt")).Start(port);
-			Environment.SetEnvironmentVariable("TWITTER_API_URL", "http://127.0.0.1:" + port);
+			return port;
 		}
 
 		private readonly Methods alice = new Methods("alice", "alice-pass");
@@ -91,7 +98,7 @@ namespace Talribex.Twitter.Tests
 
 			var lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
 			Assert.Equal("fish & <chips> 日本語", lines[1]);
-			Assert.Equal("fish & <chips> 日本語", bob.GetStatus(int.Parse(lines[0].Split('\t')[0])).Text);
+			Assert.Equal("fish & <chips> 日本語", bob.GetStatus(long.Parse(lines[0].Split('\t')[0])).Text);
 		}
 
 		[Fact]
@@ -144,6 +151,7 @@ namespace Talribex.Twitter.Tests
 		public void FollowAndUnfollow()
 		{
 			Assert.Equal("carol", alice.AddFollowing(UserOf("carol")).Screen_name);
+			Assert.Null(alice.AddFollowing(UserOf("carol")));
 
 			Assert.True(bob.ExistsFollow(UserOf("alice"), UserOf("carol")));
 			Assert.False(bob.ExistsFollow(UserOf("carol"), UserOf("alice")));
@@ -151,6 +159,7 @@ namespace Talribex.Twitter.Tests
 			Assert.Contains(bob.GetFollowers(UserOf("carol")), u => u.Screen_name == "alice");
 
 			alice.RemoveFollowing(UserOf("carol"));
+			Assert.Null(alice.RemoveFollowing(UserOf("carol")));
 
 			Assert.False(bob.ExistsFollow(UserOf("alice"), UserOf("carol")));
 			Assert.DoesNotContain(alice.GetFollowings(), u => u.Screen_name == "carol");
@@ -164,7 +173,7 @@ namespace Talribex.Twitter.Tests
 			bob.AddBlockUser(UserOf("carol"));
 
 			Assert.False(alice.ExistsFollow(UserOf("carol"), UserOf("bob")));
-			Assert.Throws<WebException>(() => carol.AddFollowing(UserOf("bob")));
+			Assert.Null(carol.AddFollowing(UserOf("bob")));
 
 			bob.RemoveBlockUser(UserOf("carol"));
 
@@ -191,6 +200,19 @@ namespace Talribex.Twitter.Tests
 
 			var refused = Assert.Throws<WebException>(() => carol.SendDirectMessage(UserOf("alice"), "not followed"));
 			Assert.Contains("403", refused.Message);
+
+			// Methods reads TWITTER_API_URL once a domain, so the unreachable service is asked from another.
+			var unreachable = AppDomain.CreateDomain("unreachable", null, AppDomain.CurrentDomain.SetupInformation);
+			Environment.SetEnvironmentVariable("TWITTER_API_URL", "http://127.0.0.1:" + FreePort());
+			try
+			{
+				Assert.Throws<WebException>(() => unreachable.DoCallBack(() => new Methods("alice", "alice-pass").GetRepliesStatus()));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TWITTER_API_URL", standIn);
+				AppDomain.Unload(unreachable);
+			}
 		}
 	}
 }

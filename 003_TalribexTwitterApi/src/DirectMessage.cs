@@ -11,8 +11,8 @@ namespace Talribex.Twitter.Api
     /// </summary>
     public class DirectMessage
     {
-        private int _ID;
-        public int ID
+        private long _ID;
+        public long ID
 		{
 			get { return _ID; }
 			set { _ID = value; }
@@ -82,10 +82,9 @@ namespace Talribex.Twitter.Api
                 switch (node.Name.LocalName)
                 {
                     case "id":
-                        // TryParse leaves id at 0 when the text is not an int, including values
-                        // past int.MaxValue, so a bad or oversized id becomes zero instead of
-                        // throwing.
-                        int.TryParse(value, out var id);
+                        // TryParse leaves id at 0 when the text is not a number, so a bad id
+                        // becomes zero instead of throwing.
+                        long.TryParse(value, out var id);
                         ID = id;
                         break;
                     case "text":

@@ -237,15 +237,13 @@ namespace Talribex.Twitter.Api
 		/// </summary>
 		public User AddFollowing(User user)
 		{
-			string message = Utility.HttpPost(URL_friendships_ + "create/" + user.Id + ".xml",
-				new NameValueCollection(),
-				UserID,
-				UserPass);
-
-			// Only errors from parsing are caught here; HTTP failures have already been thrown by
-			// HttpPost, so this path is reached only by a WebException raised while parsing.
 			try
 			{
+				string message = Utility.HttpPost(URL_friendships_ + "create/" + user.Id + ".xml",
+					new NameValueCollection(),
+					UserID,
+					UserPass);
+
 				return new User(message);
 			}
 			catch (WebException x)
@@ -264,13 +262,13 @@ namespace Talribex.Twitter.Api
 		/// </summary>
 		public User RemoveFollowing(User user)
 		{
-			string message = Utility.HttpPost(URL_friendships_ + "destroy/" + user.Id + ".xml",
-				new NameValueCollection(),
-				UserID,
-				UserPass);
-
 			try
 			{
+				string message = Utility.HttpPost(URL_friendships_ + "destroy/" + user.Id + ".xml",
+					new NameValueCollection(),
+					UserID,
+					UserPass);
+
 				return new User(message);
 			}
 			catch (WebException x)
@@ -549,7 +547,7 @@ namespace Talribex.Twitter.Api
 		/// <summary>
 		/// statusId で指定される Status の情報を取得する
 		/// </summary>
-		public Status GetStatus(int statusId)
+		public Status GetStatus(long statusId)
 		{
 			string message = Utility.HttpGet(URL_statuses + "/show/" + statusId.ToString() + ".xml",
 				new NameValueCollection(),

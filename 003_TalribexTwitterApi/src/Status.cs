@@ -14,11 +14,11 @@ namespace Talribex.Twitter.Api
 	public class Status
 	{
 		public DateTime Created_at { get; set; }
-		public int Id { get; set; }
+		public long Id { get; set; }
 		public string Text { get; set; }
 		public string Source { get; set; }
 		public string Truncated { get; set; }
-		public int In_reply_to_status_id { get; set; }
+		public long In_reply_to_status_id { get; set; }
 		public int In_reply_to_user_id { get; set; }
 		public bool Favorited { get; set; }
 		public User User { get; set; }
@@ -68,9 +68,9 @@ namespace Talribex.Twitter.Api
 						this.Created_at = Utility.ConvertDateTime(value);
 						break;
 					case "id":
-						// TryParse leaves 0 when the value is empty or does not fit in an int, so
-						// a missing reply ID reads as 0.
-						int id; int.TryParse(value, out id);
+						// TryParse leaves 0 when the value is empty or not a number, so a missing
+						// reply ID reads as 0.
+						long id; long.TryParse(value, out id);
 						this.Id = id;
 						break;
 					case "text":
@@ -83,7 +83,7 @@ namespace Talribex.Twitter.Api
 						this.Truncated = value;
 						break;
 					case "in_reply_to_status_id":
-						int inReplyToStatusID; int.TryParse(value, out inReplyToStatusID);
+						long inReplyToStatusID; long.TryParse(value, out inReplyToStatusID);
 						this.In_reply_to_status_id = inReplyToStatusID;
 						break;
 					case "in_reply_to_user_id":

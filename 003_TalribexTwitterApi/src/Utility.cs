@@ -35,9 +35,8 @@ namespace Talribex.Twitter.Api
 				}
 				catch (WebException x)
 				{
-					// Status codes are matched as text inside the exception message, so a message
-					// holding none of these numbers is swallowed and the method returns an empty
-					// string.
+					// Status codes are matched as text inside the exception message; a message
+					// holding none of these numbers, such as a network error's, is rethrown as it is.
 					if (x.Message.Contains("401"))
 						throw new WebException("パスワード、またはIDが間違ってるかも。", x);
 					else if (x.Message.Contains("304"))
@@ -54,6 +53,8 @@ namespace Talribex.Twitter.Api
 						throw new WebException("Twitter のサーバが止まっている、あるいはメンテ中かも。", x);
 					else if (x.Message.Contains("503"))
 						throw new WebException("Twitter のサーバの負荷が高すぎて、リクエストを裁き切れない状態になっているのかも。", x);
+					else
+						throw;
 				}
 			}
 

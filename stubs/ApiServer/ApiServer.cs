@@ -16,7 +16,7 @@ namespace Talribex.Twitter.Stubs
 {
 	public class ApiServer
 	{
-		class Item { public int Id; public string Text; public DateTime Created; }
+		class Item { public long Id; public string Text; public DateTime Created; }
 		class Post : Item { public int UserId; }
 		class Message : Item { public int SenderId, RecipientId; }
 		class Account
@@ -24,7 +24,8 @@ namespace Talribex.Twitter.Stubs
 			public int Id;
 			public string Name, Password, Email;
 			public Dictionary<int, DateTime> Follows = new Dictionary<int, DateTime>();
-			public HashSet<int> Blocks = new HashSet<int>(), Favorites = new HashSet<int>();
+			public HashSet<int> Blocks = new HashSet<int>();
+			public HashSet<long> Favorites = new HashSet<long>();
 		}
 		class Refusal : Exception { public int Code; public Refusal(int code) { Code = code; } }
 
@@ -32,7 +33,8 @@ namespace Talribex.Twitter.Stubs
 		private readonly List<Account> accounts = new List<Account>();
 		private readonly List<Post> posts = new List<Post>();
 		private readonly List<Message> messages = new List<Message>();
-		private int lastPostId, lastMessageId;
+		// Ids start past the 32-bit range, where the service's own had grown.
+		private long lastPostId = int.MaxValue, lastMessageId = int.MaxValue;
 
 		static void Main(string[] args)
 		{
@@ -158,7 +160,8 @@ namespace Talribex.Twitter.Stubs
 					return UserXml(user, me, true);
 				case "friendships/destroy":
 					user = FindUser(arg);
-					Me(me).Follows.Remove(user.Id);
+					if (!Me(me).Follows.Remove(user.Id))
+						throw new Refusal(403);
 					return UserXml(user, me, true);
 				case "friendships/exists":
 					return new XElement("friends", FindUser(q["user_a"]).Follows.ContainsKey(FindUser(q["user_b"]).Id));
@@ -233,7 +236,7 @@ namespace Talribex.Twitter.Stubs
 			if (q["since"] != null)
 				items = items.Where(i => i.Created >= ParseDate(q["since"]));
 			if (q["since_id"] != null)
-				items = items.Where(i => i.Id >= int.Parse(q["since_id"]));
+				items = items.Where(i => i.Id >= long.Parse(q["since_id"]));
 			var size = Math.Min(int.Parse(q["count"] ?? "20"), 200);
 			return new XElement(root, items.OrderByDescending(i => i.Id).Skip(Skipped(q, size)).Take(size).Select(toXml));
 		}
