@@ -467,7 +467,7 @@ namespace Talribex.Twitter.Api
 		/// Passes the arguments on in a different order than the signature lists them: count comes
 		/// before page.
 		/// </summary>
-		public Status[] GetUserTimelint(User user, int page, uint count)
+		public Status[] GetUserTimeline(User user, int page, uint count)
 		{
 			return GetUserTimeline(user, count, null, null, page);
 		}

@@ -64,25 +64,25 @@ namespace Talribex.Twitter.Api
 		/// <summary>
 		/// Parameters travel in the query string of the URL, and the request body is always empty.
 		/// </summary>
-		public static string HttpPost(string url, NameValueCollection valus, string userID, string userPass)
+		public static string HttpPost(string url, NameValueCollection values, string userID, string userPass)
 		{
-			String result = url + "?";
+			String requestUrl = url + "?";
 
 			using (WebClient wc = new WebClient())
 			{
 				wc.Encoding = Encoding.UTF8;
 				wc.Credentials = new NetworkCredential(userID, userPass);
 
-				foreach (string key in valus.Keys)
+				foreach (string key in values.Keys)
 				{
 					// Every pair ends with "&", so the URL keeps a trailing "&", or a trailing "?"
 					// when there are no values.
-					result = result + key + "=" + HttpUtility.UrlEncode(valus[key]) + "&";
+					requestUrl = requestUrl + key + "=" + HttpUtility.UrlEncode(values[key]) + "&";
 				}
 
 				// UploadData is not inside a try block, so HTTP errors reach the caller as the raw
 				// WebException without the translated message.
-				var resultArray = wc.UploadData(result, Encoding.Default.GetBytes(""));
+				var resultArray = wc.UploadData(requestUrl, Encoding.Default.GetBytes(""));
 
 				return Encoding.UTF8.GetString(resultArray);
 			}

@@ -19,13 +19,13 @@ namespace Talribex.Twitter.Client
             // log.
             int page = int.Parse(Console.ReadLine());
 
-            var status = new Methods(id, ps);
+            var methods = new Methods(id, ps);
             Status oldStatus = null;
             try
             {
                 // Sorting by Id prints the oldest reply first, so the last one written, which also
                 // ends up in the title, is the newest.
-                var stats = status.GetRepliesStatus(null, null, page).OrderBy(s => s.Id);
+                var stats = methods.GetRepliesStatus(null, null, page).OrderBy(s => s.Id);
                 var newTweets = false;
                 foreach (var stat in stats)
                 {

@@ -13,7 +13,7 @@ namespace TwitterUploader
         [STAThread]
         static void Main(string[] args)
         {
-            string gn = "";
+            string id = "";
             string pw = "";
             string str = "";
 
@@ -23,7 +23,7 @@ namespace TwitterUploader
             if (args.Length < 3)
             {
                 Console.Write ("ID:");
-                gn = Console.ReadLine ();
+                id = Console.ReadLine ();
                 Console.Write ("Pass:");
                 pw = Console.ReadLine ();
                 Console.Write ("Status:");
@@ -31,7 +31,7 @@ namespace TwitterUploader
             }
             else
             {
-                gn = args[0];
+                id = args[0];
                 pw = args[1];
 
                 for (int i = 2; i < args.Length; i++)
@@ -44,7 +44,7 @@ namespace TwitterUploader
                 str = str.TrimEnd ();
             }
 
-            Methods met = new Methods(gn, pw);
+            Methods met = new Methods(id, pw);
 
             // Length counts UTF-16 code units, so surrogate pairs count twice.
             if (str.Length > 140)
