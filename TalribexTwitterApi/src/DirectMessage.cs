@@ -66,8 +66,7 @@ namespace Talribex.Twitter.Api
             {
                 dms.Add(new DirectMessage(xe));
             }
-            var result = dms.ToArray();
-            return result;
+            return dms.ToArray();
         }
 
         internal DirectMessage(XElement xElement)

@@ -43,9 +43,7 @@ namespace Talribex.Twitter.Api
 			foreach (var statusElem in statusElems)
 				statuses.Add(new Status(statusElem));
 
-			Status[] result = statuses.ToArray();
-
-			return result;
+			return statuses.ToArray();
 		}
 
 		internal Status(string xmlStr)

@@ -41,9 +41,7 @@ namespace Talribex.Twitter.Api
 			foreach (var userElem in userElems)
 				users.Add(new User(userElem));
 
-			User[] result = users.ToArray();
-
-			return result;
+			return users.ToArray();
 		}
 
 		internal User(string xmlStr)
